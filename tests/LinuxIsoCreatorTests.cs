@@ -82,6 +82,30 @@ namespace LinuxIsoCreation.Tests
             Assert.Null(controller.search);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void UsesNewestPayloadOfPlugin(bool blnTrustedNewest)
+        {
+            string strPluginDirectory = Path.Combine(AppContext.BaseDirectory, "plugins", "Newest");
+            Directory.CreateDirectory(strPluginDirectory);
+            try
+            {
+                string strTrusted = Path.Combine(strPluginDirectory, "trusted.cab");
+                string strUntrusted = Path.Combine(strPluginDirectory, "untrusted.cab");
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "plugins", "DTK", "isopayload.cab"), strTrusted);
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "plugins", "Untrusted", "isopayload.cab"), strUntrusted);
+                File.SetLastWriteTimeUtc(blnTrustedNewest ? strUntrusted : strTrusted, DateTime.UtcNow.AddDays(-1));
+                LinuxIsoCreator.ISOPayload = new PluginPayload.Payload("Newest");
+                string strError = null;
+                Assert.Equal(blnTrustedNewest, LinuxIsoCreator.CreateLinuxISO(strTarget, new TestRepository(), controller, ref strError));
+            }
+            finally
+            {
+                Directory.Delete(strPluginDirectory, true);
+            }
+        }
+
         [Fact]
         public void DownloadManagerErrorFailsCreation()
         {
