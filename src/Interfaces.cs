@@ -8,8 +8,17 @@ namespace Interfaces.Applications
     /// </summary>
     public interface IController
     {
+        /// <summary>
+        /// Creates a search whose criteria the caller fills in
+        /// </summary>
         IStatus CreateSearch(ref ISearch search);
+        /// <summary>
+        /// Finds the bundles of the repository that meet the search's criteria
+        /// </summary>
         IStatus SearchRepositoryForBundles(ISearch search, IRepository repository, ref List<IBundle> lstBundles);
+        /// <summary>
+        /// Exports the bundles into a directory, with a download manager that follows the export
+        /// </summary>
         IStatus ExportDeploymentPackForRepository(string strExportDirectory, List<IBundle> lstBundles, ref IDownloadManager downloadManager, string strLogFile);
     }
 }
@@ -50,6 +59,9 @@ namespace Interfaces.Applications.Objects
     {
         int CurrentDownloads { get; }
         int TotalDownloads { get; }
+        /// <summary>
+        /// Gets the last error of the export, or an empty or null string when there is none
+        /// </summary>
         string GetLastErrorMessage();
     }
 }
