@@ -132,7 +132,7 @@ namespace LinuxIsoCreation.Example
                 blnCreated = LinuxIsoCreator.CreateLinuxISO(args[1], repository, new FolderController(), ref strError);
             }
             Console.WriteLine("Created: " + blnCreated);
-            Console.WriteLine("Image: " + Path.Combine(Path.GetFullPath(args[1]), "linuxIso.iso"));
+            Console.WriteLine("Image: " + Path.GetFullPath(Path.Combine(args[1], "linuxIso.iso")));
             Console.WriteLine("Error: " + strError);
             return blnCreated ? 0 : 1;
         }

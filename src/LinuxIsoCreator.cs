@@ -131,10 +131,10 @@ namespace LinuxIsoCreation
 
                 if (blnCreated)
                 {
-                    string strConvertedOutput = "linuxIso.iso";
-                    // An empty or null target leaves the default file name relative. Otherwise the
-                    // image is written as linuxIso.iso in the target folder, which is created if
-                    // needed.
+                    // An empty or null target writes linuxIso.iso in the caller's working directory.
+                    // Otherwise the image is written as linuxIso.iso in the target folder, which is
+                    // created if needed.
+                    string strConvertedOutput = new DirectoryInfo("linuxIso.iso").FullName;
                     if (false == strTarget.Equals(string.Empty))
                     {
                         DirectoryInfo directoryTarget = new DirectoryInfo(strTarget);
@@ -291,9 +291,7 @@ namespace LinuxIsoCreation
             // whole process, so other threads that use relative paths will see it until it is
             // restored.
             System.IO.Directory.SetCurrentDirectory(strISODir);
-            // The output path is resolved after the directory change. A bare "linuxIso.iso" (empty
-            // target) therefore ends up inside the ISO file structure, not in the caller's working
-            // directory.
+            // The caller passes a full output path, so the directory change does not move it.
             DirectoryInfo outputDirectory = new DirectoryInfo(strOutputFileName);
 
             FileIOOperations.ConstructNestedFoldersIfNeeded(outputDirectory.Parent.FullName);

@@ -70,6 +70,23 @@ namespace LinuxIsoCreation.Tests
             Assert.Contains("/drm_files/repository/linux_bundle.bin", RunIsoinfo("-f"));
         }
 
+        [Fact]
+        public void EmptyTargetWritesIsoInWorkingDirectory()
+        {
+            string strOldCurrentDir = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(tempDirectory.TempDirectoryString);
+            try
+            {
+                string strError = null;
+                Assert.True(LinuxIsoCreator.CreateLinuxISO("", new TestRepository(), controller, ref strError), strError);
+                Assert.True(File.Exists(Path.Combine(tempDirectory.TempDirectoryString, "linuxIso.iso")));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(strOldCurrentDir);
+            }
+        }
+
         [Theory]
         [InlineData("Missing")]
         [InlineData("Untrusted")]
