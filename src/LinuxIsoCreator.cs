@@ -78,8 +78,13 @@ namespace LinuxIsoCreation
 
                 string strExportDirectory = strISOFileStructure + System.IO.Path.DirectorySeparatorChar + "drm_files" + Path.DirectorySeparatorChar + "repository";
 
-                //replace the stock bundle script for user feature.
-                ReplaceOrAppendCustomBundleScript(strISOFileStructure, strCustomBundleScript, enumCustomBundleScript, ref strError);
+                //replace the stock bundle script for user feature. A script that was asked for but
+                //could not be inserted fails the creation, with the reason in strError.
+                if (false == ReplaceOrAppendCustomBundleScript(strISOFileStructure, strCustomBundleScript, enumCustomBundleScript, ref strError) && false == string.IsNullOrEmpty(strCustomBundleScript) && false == enumCustomBundleScript.Equals(PDKUtilities.enumCustomScript.NONE))
+                {
+                    blnCreated = false;
+                    return blnCreated;
+                }
 
                 List<Interfaces.Applications.Objects.IBundle> lstBundles = null;
                 Interfaces.Applications.Objects.ISearch lSearch = null;

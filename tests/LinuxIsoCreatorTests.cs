@@ -87,6 +87,15 @@ namespace LinuxIsoCreation.Tests
             }
         }
 
+        [Fact]
+        public void MissingCustomScriptFailsCreation()
+        {
+            string strError = null;
+            Assert.False(LinuxIsoCreator.CreateLinuxISO(Path.Combine(tempDirectory.TempDirectoryString, "missing.sh"), PDKUtilities.enumCustomScript.REPLACE, strTarget, new TestRepository(), controller, ref strError));
+            Assert.StartsWith("Error while inserting custom bundle script", strError);
+            Assert.False(File.Exists(strIso));
+        }
+
         [Theory]
         [InlineData("Missing")]
         [InlineData("Untrusted")]
