@@ -50,8 +50,8 @@ namespace LinuxIsoCreation
 
             // Everything, including the extracted payload, lives in this temporary directory. The
             // image must be written before the using block ends and disposes it.
-            using (TemporaryDirectory tempDirectorry = new TemporaryDirectory()) {
-                String strDirectoryBase = tempDirectorry.TempDirectoryString;
+            using (TemporaryDirectory tempDirectory = new TemporaryDirectory()) {
+                String strDirectoryBase = tempDirectory.TempDirectoryString;
                  
                 // A null return means the payload file is missing or failed verification.
                 String strISOFileStructure = CreateBaseFileStructureFromCab(ISOPayload.GetLatestLocalPayloadFile(), strDirectoryBase);
@@ -62,8 +62,8 @@ namespace LinuxIsoCreation
                     return blnCreated;
                 }
 
-                DirectoryInfo directoryD = new DirectoryInfo(strISOFileStructure);
-                if (directoryD.Exists == false)
+                DirectoryInfo directoryISOFileStructure = new DirectoryInfo(strISOFileStructure);
+                if (directoryISOFileStructure.Exists == false)
                 {
                     strError = "Could not create base directory structure for ISO creation.  Please make sure that the plugin is present and properly signed by Example Vendor.";
                     blnCreated = false;
@@ -255,8 +255,8 @@ namespace LinuxIsoCreation
         /// <returns>Returns the directory used to copy files</returns>
         private static string CreateBaseIsoFileStructure(string strBaseISODir)
         {
-            TemporaryDirectory tempDirectorry = new TemporaryDirectory();
-            String strDirectoryBase = tempDirectorry.TempDirectoryString;
+            TemporaryDirectory tempDirectory = new TemporaryDirectory();
+            String strDirectoryBase = tempDirectory.TempDirectoryString;
             
             String strBaseDir = strBaseISODir;
             DirectoryInfo directoryInfoBase = new DirectoryInfo(strDirectoryBase);
