@@ -258,7 +258,6 @@ namespace LinuxIsoCreation
             TemporaryDirectory tempDirectory = new TemporaryDirectory();
             String strDirectoryBase = tempDirectory.TempDirectoryString;
             
-            String strBaseDir = strBaseISODir;
             DirectoryInfo directoryInfoBase = new DirectoryInfo(strDirectoryBase);
             if (System.IO.Directory.Exists(directoryInfoBase.FullName) == true)
             {
@@ -267,9 +266,9 @@ namespace LinuxIsoCreation
                 System.IO.Directory.Delete(directoryInfoBase.FullName, true);
                 System.IO.Directory.CreateDirectory(directoryInfoBase.FullName);
             }
-            if (System.IO.Directory.Exists(strBaseDir))
+            if (System.IO.Directory.Exists(strBaseISODir))
             {
-                FileIOOperations.CopyDirectory(strBaseDir, strDirectoryBase);
+                FileIOOperations.CopyDirectory(strBaseISODir, strDirectoryBase);
             }
             else
             {
