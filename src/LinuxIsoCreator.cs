@@ -156,10 +156,10 @@ namespace LinuxIsoCreation
         /// <summary>
         /// Extracts the verified ISO payload cab into a directory to use as the base ISO
         /// </summary>
-        /// <param name="strDirectorySource">The path to the ISO payload cab file</param>
+        /// <param name="strPayloadCabFile">The path to the ISO payload cab file</param>
         /// <param name="strDirectoryDestination">The directory the payload is extracted into</param>
         /// <returns>Returns the directory the files were extracted to, or null if the payload is missing or not verified</returns>
-        private static string CreateBaseFileStructureFromCab(string strDirectorySource, string strDirectoryDestination)
+        private static string CreateBaseFileStructureFromCab(string strPayloadCabFile, string strDirectoryDestination)
         {
             DirectoryInfo directoryInfoDestination = new DirectoryInfo(strDirectoryDestination);
 
@@ -167,7 +167,7 @@ namespace LinuxIsoCreation
             {
                 System.IO.Directory.CreateDirectory(directoryInfoDestination.FullName);
             }
-            DirectoryInfo directoryISOPayload = new DirectoryInfo(strDirectorySource);
+            DirectoryInfo directoryISOPayload = new DirectoryInfo(strPayloadCabFile);
             DellSecurityManager.Secure lSecurity = new DellSecurityManager.Secure();
             // Extraction happens only when the payload file exists and its signature verifies.
             if (File.Exists(directoryISOPayload.FullName) && lSecurity.Verify(directoryISOPayload.FullName))
